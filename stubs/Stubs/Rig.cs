@@ -10,7 +10,7 @@ namespace Stubs
 		/// <summary>Axis 0 is RA (image x), axis 1 is Dec (image y).</summary>
 		public const int RA = 0, DEC = 1;
 		/// <summary>Image pixels for one degree of mount motion (ASCOM rates are in deg/s).</summary>
-		public const double PixelsPerDegree = 2000;
+		public const double PixelsPerDegree = 4800;
 
 		static readonly object gate = new object();
 		static double[] pos = new double[2];
@@ -21,6 +21,18 @@ namespace Stubs
 
 		/// <summary>Unguided drift of the mount in pixels per second (x, y).</summary>
 		public static double DriftX = 0.3, DriftY = 0.1;
+
+		/// <summary>
+		/// The serial controller units are served from the first use of the rig on: RIG_SERIAL
+		/// names their device ends (pty paths, ':' between them), which stubs/run makes.
+		/// </summary>
+		static Rig()
+		{
+			string devices = Environment.GetEnvironmentVariable("RIG_SERIAL");
+			if (!string.IsNullOrEmpty(devices))
+				foreach (string device in devices.Split(':'))
+					Unit.ServeSerial(device);
+		}
 
 		static void update()
 		{

@@ -654,6 +654,11 @@ namespace NorvaDor
 				{
 					waittinglist.purge(Environment.TickCount);
 				}
+				else if(temp_clear != null)
+				{
+					// Nothing waits, so no half of a PLEASE_LOOK reply may stay held.
+					temp_clear();
+				}
 			}
 		}
 
@@ -1047,6 +1052,75 @@ namespace NorvaDor
 			{
 				obuf.control = 0xff;
 			}
+		}
+	}
+
+	/// <summary>
+	/// シリアルの送受信パイプ。Scommand の要求文字列（"**" はパルス時間の２桁）と CR を送り、
+	/// １回目の応答 unlock(0)、Scommand が２回目を持つものは unlock(1) まで待つ。
+	/// </summary>
+	public class COMcomminucator : Comminucator
+	{
+		COM_recieve reciever;
+		AutoResetEvent[] replies = new AutoResetEvent[] { new AutoResetEvent(false), new AutoResetEvent(false) };
+
+		public COMcomminucator(COM_recieve reciever, object Lock, Settings S)
+			: base(Lock, S, 0)
+		{
+			this.reciever = reciever;
+		}
+
+		//受信側（またはタイムアウト監視）から応答の到着を知らせる
+		public void unlock(int n)
+		{
+			replies[n].Set();
+		}
+
+		protected override void send()
+		{
+			byte command = obuf.control;
+			string[] s = Scommand.get_cmd(command);
+			if(s.Length == 0)
+			{
+				obuf = new COM_buffer((byte)NUMERICS.ERRORS.COMERR.COMMAND, new byte[0]);
+				return;
+			}
+			SerialPort device = reciever.device;
+			if(device == null || !device.IsOpen)
+			{
+				obuf = new COM_buffer((byte)NUMERICS.ERRORS.COMMERR.ILLEAGLE, new byte[0]);
+				return;
+			}
+			replies[0].Reset();
+			replies[1].Reset();
+			bool two = Scommand.has_2nd_rsp(command);
+			string line = s[0].Replace("**", Math.Min(Math.Max(obuf.interval, 0), 99).ToString("00")) + "\r";
+
+			// data_alival がキーを tick と命令から作り直す
+			Swaittinglist list = reciever.getwaittinglist;
+			int tick = Environment.TickCount;
+			while(!list.add(tick.ToString() + command.ToString("X2"), new Swaittinglist_value(command, this, Environment.TickCount + 500)))
+				tick++;
+			lock(sendlock)
+			{
+				device.Write(line);
+			}
+			if(!wait(replies[0], 500)) return;
+			if(two && obuf.control == (byte)NUMERICS.CONTROL.REG)
+			{
+				if(!wait(replies[1], 500)) return;
+				// "ini" の２回目の応答 "v**" はハードとソフトのリビジョン
+				if(command == (byte)NUMERICS.USBCOM.ACCEPT && obuf.control == (byte)NUMERICS.CONTROL.REG && obuf.buffer.Length >= 3)
+				{
+					reciever.HardRevision = hex(obuf.buffer[1]);
+					reciever.SoftRevision = hex(obuf.buffer[2]);
+				}
+			}
+		}
+
+		private static byte hex(byte c)
+		{
+			return Byte.Parse(((char)c).ToString(), System.Globalization.NumberStyles.HexNumber);
 		}
 	}
 

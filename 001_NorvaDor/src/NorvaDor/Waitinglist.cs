@@ -321,4 +321,71 @@ namespace NorvaDor
 			}
 		}
 	}
+	/// <summary>
+	/// HID の送受信パイプ。レポート：byte 0 レポートID、byte 1 ペイロード長、
+	/// ペイロード：制御コード、シーケンス上位、下位、パルス時間（timeunit 単位）、データ。
+	/// </summary>
+	public class HIDcomminucator : Comminucator
+	{
+		HID_recieve reciever;
+		Semaphore replies = new Semaphore(0, 2);
+
+		public HIDcomminucator(HID_recieve reciever, object Lock, Settings S, int timeunit)
+			: base(Lock, S, timeunit)
+		{
+			this.reciever = reciever;
+		}
+
+		//受信側から応答の到着を知らせる
+		public void unlock()
+		{
+			try { replies.Release(); } catch (SemaphoreFullException) { }
+		}
+
+		protected override void send()
+		{
+			while (replies.WaitOne(0)) ;
+			byte command = obuf.control;
+			// 時間指定の移動（上位ニブルあり、下位ニブル 0）は終了時に２回目の応答が来る
+			bool two = ((command & 0xF0) != 0 && (command & 0x0F) == 0) || command == 0x0f;
+			int ms = two ? pulse_ms() : 0;
+			USB_HID_port.SpecifiedDevice device = reciever.device;
+			if (device == null)
+			{
+				obuf = new COM_buffer((byte)NUMERICS.ERRORS.COMMERR.ILLEAGLE, new byte[0]);
+				return;
+			}
+			Waittinglist list = reciever.getwaittinglist;
+			ushort seq = list.get_sequence;
+			waittinglist_value value = new waittinglist_value(Environment.TickCount + 500 + ms, this);
+			value.control = command;
+			list.add(seq, value);
+
+			byte[] report = new byte[6 + obuf.buffer.Length];
+			report[1] = (byte)(4 + obuf.buffer.Length);
+			report[2] = command;
+			report[3] = (byte)(seq >> 8);
+			report[4] = (byte)(seq & 0xff);
+			report[5] = (byte)obuf.interval;
+			obuf.buffer.CopyTo(report, 6);
+			lock (sendlock)
+			{
+				device.SendData(report);
+			}
+			if (!wait(replies, 500 + ms)) return;
+			if (two && obuf.control == (byte)NUMERICS.CONTROL.REG)
+			{
+				wait(replies, 500 + ms);
+			}
+			else
+			{
+				list.remove(seq, true);
+			}
+			if (command == (byte)NUMERICS.USBCOM.ACCEPT && obuf.control == (byte)NUMERICS.CONTROL.REG && obuf.buffer.Length >= 2)
+			{
+				reciever.HardRevision = obuf.buffer[0];
+				reciever.SoftRevision = obuf.buffer[1];
+			}
+		}
+	}
 }
