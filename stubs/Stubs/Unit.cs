@@ -1,7 +1,8 @@
 // Stand-in: the guide controller unit (USB HID and serial). There is no unit here; this one
 // answers the program's commands the way GAPS.md's link codes say and moves the simulated rig:
 // timed pulses (a first reply when the pulse starts, a second when it ends), latch on/off,
-// acceleration, release (shutter line), lock, version, temperature and the custom relay.
+// acceleration, release (shutter line), lock, version, temperature and the custom relay to the
+// camera's settings registers.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -82,9 +83,17 @@ namespace Stubs
 				case 0x00:
 				case 0x05: return new byte[] { HardRevision, SoftRevision };
 				case 0x06: return Encoding.ASCII.GetBytes(temperature());
-				case 0x71: return request;
+				case 0x71: return custom(request);
 				default: return new byte[0];
 			}
+		}
+
+		/// <summary>The custom relay reads the camera's register request[0]: {register, value}.</summary>
+		static byte[] custom(byte[] request)
+		{
+			byte[] registers = DShow.Device.DsDevice.Registers;
+			if (request.Length < 1 || request[0] >= registers.Length) return null;
+			return new byte[] { request[0], registers[request[0]] };
 		}
 
 		static string temperature()
@@ -114,7 +123,13 @@ namespace Stubs
 				reply(r);
 			};
 			byte code = Do(control, report[5], delegate { send(REG, new byte[0]); });
-			send(code, code == REG ? data(control, request) : new byte[0]);
+			byte[] answer = code == REG ? data(control, request) : new byte[0];
+			if (answer == null)
+			{
+				code = UNKNOWN;
+				answer = new byte[0];
+			}
+			send(code, answer);
 		}
 		#endregion
 
@@ -191,6 +206,10 @@ namespace Stubs
 			{
 				case 0x00: write("iok"); write(version); break;
 				case 0x05: write(version); break;
+				case 0x71:
+					byte[] value = custom(new byte[] { (byte)interval });
+					write(value == null ? "err" : "c" + value[1].ToString("X2"));
+					break;
 				case 0x06:
 					// Two 't' frames that the program joins.
 					string t = temperature();

@@ -27,6 +27,7 @@ namespace NorvaDor {
         private Point scope_start_center;
         private double[] omega = new double[4];
         private int error_count = 0;
+        private Thread remaking = null;
 
         public Controlor(main form) {
             pForm = form;
@@ -117,6 +118,12 @@ namespace NorvaDor {
             }
             COM_buffer buf = new COM_buffer(buffering[0], timeunit);
             COM_buffer rbuf = pForm.send_command(buf);
+            // The unit is gone: re-open it on a thread of its own, one at a time.
+            if ((rbuf.control == (byte)NUMERICS.ERRORS.COMMERR.ILLEAGLE || rbuf.control == (byte)NUMERICS.ERRORS.COMMERR.EXCEPTION) && (remaking == null || !remaking.IsAlive)) {
+                remaking = new Thread(remake_port);
+                remaking.IsBackground = true;
+                remaking.Start();
+            }
             // Only the low seven bits of the reply's control byte carry the result code, and zero
             // there means success.
             returncode = (rbuf.control & 0x7F) != 0 ? false : true;

@@ -24,7 +24,7 @@ namespace NorvaDor
 		public int vWidth = 640;
 		public int vHeight = 480;
 		public int CuptureInterval = 200;	// ms
-		public Point Location_video = new Point(0, 0);
+		public Point Location_video = new Point(460, 0);
 		public double ScopeSize = 0.25;
 		public int ScopeX = 320;
 		public int ScopeY = 240;
@@ -68,6 +68,12 @@ namespace NorvaDor
 		public rates myrates = new rates();
 		public metcalfe_data MTCF = new metcalfe_data();
 		public int ditherdiameter = 0;
+
+		// レリーズ・シーケンス
+		public int RELcount = 1;
+		public int RELexposure = 1;		// sec
+		public int RELinterval = 0;		// sec
+		public string RELaddin = "";	// アドインのファイル名（空ならシャッター線）
 
 		// リモート
 		public int listenport = 50000;

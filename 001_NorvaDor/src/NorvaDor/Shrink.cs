@@ -5,6 +5,7 @@ namespace NorvaDor {
     public class Shrink {
         public const double shrinkrate = 1.0;
         public static void do_it(Form F) {
+            do_it_recursive(F.Controls);
         }
 
         private static void do_it_recursive(Control.ControlCollection cs) {

@@ -501,9 +501,11 @@ namespace NorvaDor
 				// The Metcalfe guide line is also cut out of the panel so it shows through.
 				region1.Exclude(region2);
 
+				// The panel keeps painting with its region, so only the one it replaces is disposed.
+				Region old = this.videoPanel.Region;
 				this.videoPanel.Region = region1;
+				if (old != null) old.Dispose();
 
-				region1.Dispose();
 				region2.Dispose();
 
 				render_P = this.ScopeCenter;
@@ -800,6 +802,7 @@ namespace NorvaDor
 		private void contextMenu_Opening(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			menu_set((metcalfe_data.mode)mtcf.metcalfemode);
+			MTVtool.Visible = pForm.S.current.IOtype == 0 && pForm.port.isOpen;
 
 			scope_size_DropDownOpening();
 		}
