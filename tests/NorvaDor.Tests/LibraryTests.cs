@@ -10,9 +10,16 @@ using Xunit;
 
 namespace NorvaDor.Tests
 {
-	/// <summary>The add-in interface library (002_bSGR) with the add-in stand-ins.</summary>
+	/// <summary>
+	/// The add-in interface library (002_bSGR) with the add-in stand-ins. A window is shown on the
+	/// program's UI thread, as the program would (Mono's forms keep to one UI thread).
+	/// </summary>
+	[Collection("program")]
 	public class LibraryTests
 	{
+		readonly ProgramFixture app;
+		public LibraryTests(ProgramFixture app) { this.app = app; }
+
 		static string Addins { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "addins"); } }
 
 		[Fact]
@@ -66,8 +73,10 @@ namespace NorvaDor.Tests
 			rel.filter = 3;
 			rel.mylocation = new Point(10, 20);
 			Assert.Equal(new Point(10, 20), rel.mylocation);
-			Assert.True(rel.setup());
-			rel.dispose();
+			bool shown = false;
+			app.Do(delegate { shown = rel.setup(); });
+			Assert.True(shown);
+			app.Do(rel.dispose);
 			Assert.False(rel.connect);
 
 			// A new instance reads back what the first one saved (SaveAsXML / LoadFromXML).
