@@ -58,7 +58,6 @@ namespace NorvaDor
 			this.labelLink = new System.Windows.Forms.ToolStripStatusLabel();
 			this.labelRemote = new System.Windows.Forms.ToolStripStatusLabel();
 			this.statusTimer = new System.Windows.Forms.Timer(this.components);
-			this.captureTimer = new System.Windows.Forms.Timer(this.components);
 			this.menuStrip.SuspendLayout();
 			((System.ComponentModel.ISupportInitialize)(this.CapturedPicBox)).BeginInit();
 			this.position_group.SuspendLayout();
@@ -450,10 +449,6 @@ namespace NorvaDor
 			this.statusTimer.Interval = 500;
 			this.statusTimer.Tick += new System.EventHandler(this.statusTimer_Tick);
 			// 
-			// captureTimer
-			// 
-			this.captureTimer.Tick += new System.EventHandler(this.captureTimer_Tick);
-			// 
 			// main
 			// 
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
@@ -548,6 +543,5 @@ namespace NorvaDor
 		private System.Windows.Forms.ToolStripStatusLabel labelLink;
 		private System.Windows.Forms.ToolStripStatusLabel labelRemote;
 		private System.Windows.Forms.Timer statusTimer;
-		private System.Windows.Forms.Timer captureTimer;
 	}
 }

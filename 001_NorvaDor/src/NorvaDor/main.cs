@@ -56,6 +56,8 @@ namespace NorvaDor
 		/// <summary>ガイド星を置く点（スコープ画像の座標）</summary>
 		public point CenterPoint;
 
+		private Thread captureThread;
+
 		public ListWindow CMDMON;
 		public ListWindow Control;
 
@@ -100,7 +102,6 @@ namespace NorvaDor
 		private void main_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			statusTimer.Stop();
-			captureTimer.Stop();
 			stop_threads();
 			if (remote != null) remote.abort();
 			if (video != null)
@@ -353,18 +354,34 @@ namespace NorvaDor
 		}
 
 		/// <summary>
-		/// 取り込みループ：CuptureInterval ms ごとに１フレーム取り込む
+		/// 取り込みループ：CuptureInterval ms ごとに UI スレッドで１フレーム取り込む
 		/// </summary>
 		public void cuptureloop_start()
 		{
-			captureTimer.Stop();
-			captureTimer.Interval = S.current.CuptureInterval;
-			captureTimer.Start();
+			if (captureThread != null && captureThread.IsAlive) return;
+			captureThread = new Thread(new ThreadStart(capture_worker));
+			captureThread.IsBackground = true;
+			captureThread.Start();
 		}
 
-		private void captureTimer_Tick(object sender, EventArgs e)
+		private void capture_worker()
 		{
-			if (video.DScap != null) video.DScap.Capture();
+			while (!IsDisposed && video.DScap != null)
+			{
+				try
+				{
+					Invoke(new Action(delegate { if (video.DScap != null) video.DScap.Capture(); }));
+				}
+				catch (ObjectDisposedException)
+				{
+					break;
+				}
+				catch (InvalidOperationException)
+				{
+					break;
+				}
+				Thread.Sleep(S.current.CuptureInterval);
+			}
 		}
 
 		/// <summary>
