@@ -52,7 +52,9 @@ namespace Stubs
 				{
 					int ms = interval * TimeUnitMs;
 					Rig.Pulse(axis, rate, ms);
-					ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep(ms); ended(); });
+					Thread pulse = new Thread(delegate () { Thread.Sleep(ms); ended(); });
+					pulse.IsBackground = true;
+					pulse.Start();
 				}
 				else Rig.Move(axis, mode == 1 ? rate : 0);
 				return REG;

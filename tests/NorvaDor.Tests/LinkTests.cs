@@ -28,6 +28,9 @@ namespace NorvaDor.Tests
 		{
 			socat.Kill();
 			socat.WaitForExit();
+			// Killed, socat leaves its links behind.
+			File.Delete(Port);
+			File.Delete(Device);
 		}
 	}
 

@@ -14,6 +14,8 @@ namespace NorvaDor.Tests
 	public sealed class ProgramFixture : IDisposable
 	{
 		public main Main;
+		/// <summary>The texts of the message boxes the program showed (each is closed at once).</summary>
+		public readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
 		public readonly int Port = 50000 + Environment.TickCount % 5000;
 		readonly string file = Setting.xml_path() + "NorvaDor.xml";
 		readonly string kept;
@@ -26,7 +28,7 @@ namespace NorvaDor.Tests
 			File.Delete(file);
 			Setting set = new Setting();
 			set.current.CuptureInterval = 100;
-			set.current.leanningCount = 12;
+			set.current.leanningCount = 30;
 			set.current.ControlPeriod = 1;
 			set.current.listenport = Port;
 			set.save();
@@ -46,6 +48,37 @@ namespace NorvaDor.Tests
 			ui.IsBackground = true;
 			ui.Start();
 			Assert.True(ready.WaitOne(60000));
+			Thread closer = new Thread(close_messages);
+			closer.IsBackground = true;
+			closer.Start(Main);
+		}
+
+		void close_messages(object program)
+		{
+			main m = (main)program;
+			while (!m.IsDisposed)
+			{
+				Thread.Sleep(100);
+				try
+				{
+					m.Invoke(new Action(delegate
+					{
+						foreach (Form f in Application.OpenForms)
+						{
+							if (f.GetType().Name != "MessageBoxForm") continue;
+							lock (Messages) Messages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
+							f.Close();
+							break;
+						}
+					}));
+				}
+				catch { }
+			}
+		}
+
+		public bool Said(string message, int ms)
+		{
+			return Wait(() => { lock (Messages) return Messages.Contains(message); }, ms);
 		}
 
 		/// <summary>Closes the program (it saves its settings) and starts it again.</summary>
@@ -79,6 +112,25 @@ namespace NorvaDor.Tests
 			for (int end = Environment.TickCount + ms; Environment.TickCount < end; Thread.Sleep(50))
 				if (until()) return true;
 			return until();
+		}
+
+		/// <summary>
+		/// Back to rest between tests: no calibration, lock-on, manual guide or sequence running,
+		/// the link open, and no client session.
+		/// </summary>
+		public void Idle()
+		{
+			Func<string, System.Threading.Thread> thread = name => (System.Threading.Thread)typeof(main).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Main);
+			Func<string, bool> alive = name => thread(name) != null && thread(name).IsAlive;
+			Do(delegate
+			{
+				if (alive("leanThread")) Main.Leanning_Click(this, EventArgs.Empty);
+				Main.Lock_on(false);
+				if (Main.GetBackColor("manual") != System.Drawing.Color.DimGray) Main.manual_Click(this, EventArgs.Empty);
+			});
+			Main.REL.Stop = true;
+			Assert.True(Wait(() => !alive("leanThread") && !alive("lockonThread") && !alive("releaseThread") && !Main.remote.Remote_Connection, 15000));
+			if (!Main.port.isOpen) Do(delegate { Main.port_open(""); });
 		}
 
 		/// <summary>The stand-in camera picked and a star in the scope image.</summary>

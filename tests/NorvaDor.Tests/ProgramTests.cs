@@ -20,7 +20,7 @@ namespace NorvaDor.Tests
 		public void Start_translates_the_window_and_opens_a_unit()
 		{
 			Assert.Equal(Language.get_string("α-SGRⅢ"), app.Get(() => Main.Text));
-			Assert.Equal("West", app.Get(() => Main.West.Text));
+			Assert.Equal("Accel", app.Get(() => Main.accel.Text));
 			Assert.Equal("Take dark frame", app.Get(() => Main.cmVideo.DropDownItems[3].Text));
 			Assert.True(ProgramFixture.Wait(() => Main.port.isOpen, 10000));
 			Assert.Equal(Stubs.Unit.HidPath, Main.S.current.COMport);
@@ -44,6 +44,8 @@ namespace NorvaDor.Tests
 		public void Scope_follows_a_drag_and_the_wheel()
 		{
 			app.Camera();
+			// The scope keeps its size while a calibration is kept.
+			app.Do(Main.LeanningClear);
 			Video video = Main.video;
 			Size panel = app.Get(() => ((Control)typeof(Video).GetField("videoPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(video)).Size);
 			app.Call(video, "CaptureForm_MouseMove", video, new MouseEventArgs(MouseButtons.Left, 0, panel.Width / 4, panel.Height / 2, 0));
