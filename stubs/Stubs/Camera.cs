@@ -102,6 +102,8 @@ namespace DShow.Device
 		{
 			devs = null;
 			if (cat != FilterCategory.VideoInputDevice) return false;
+			// The camera looks at the rig: listing it readies the rig and its serial units.
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Stubs.Rig).TypeHandle);
 			DsDevice camera = new DsDevice();
 			camera.Name = "Rig camera (stand-in)";
 			devs = new ArrayList();

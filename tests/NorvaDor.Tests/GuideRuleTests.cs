@@ -137,14 +137,14 @@ namespace NorvaDor.Tests
 			// The star is pushed away and back: hit, hit, miss, miss, hit is never three in a row.
 			Thread mover = new Thread(delegate ()
 			{
-				Thread.Sleep(2500);
-				Rig.Pulse(Rig.RA, 30, 100);
+				Thread.Sleep(2300);
+				Rig.Pulse(Rig.RA, 100, 100);
 				Thread.Sleep(1000);
-				Rig.Pulse(Rig.RA, -30, 100);
+				Rig.Pulse(Rig.RA, -100, 100);
 			});
 			mover.Start();
-			Assert.False(Main.ctrl.evaluation(5, true));
-			mover.Join();
+			try { Assert.False(Main.ctrl.evaluation(5, true)); }
+			finally { mover.Join(); }
 		}
 
 		void ProgramLink()
