@@ -4,7 +4,6 @@
 // acceleration, release (shutter line), lock, version, temperature and the custom relay to the
 // camera's settings registers.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;

@@ -76,9 +76,7 @@ namespace NorvaDor.Tests
 				Main.S.current.myrates = new rates();
 				app.Do(delegate { Main.LeanningClear(); Main.Leanning_Click(this, EventArgs.Empty); });
 
-				string dbg = "";
-				bool done = ProgramFixture.Wait(() => { if (app.Messages.Count > 0 && dbg == "") foreach (Lean L in Main.LEAN) { dbg += " [" + L.B.P.count + " bl=" + L.B.backlash + " x=" + L.B.Xspeed + " y=" + L.B.Yspeed + " t=" + (L.B.P.count > 1 ? (L.B.P.positions[L.B.P.count - 1].t - L.B.P.positions[0].t).TotalMilliseconds : 0) + " p=" + string.Join(";", Array.ConvertAll(L.B.P.positions, o => o.p.x.ToString("0.0") + "," + o.p.y.ToString("0.0"))) + "]"; } return Main.leaned && Main.lockon; }, 120000);
-				Assert.True(done, "DEBUG " + string.Join("|", app.Messages) + dbg);
+				Assert.True(ProgramFixture.Wait(() => Main.leaned && Main.lockon, 120000), string.Join("|", app.Messages));
 				string[] arrows = Array.ConvertAll(new Control[] { Main.West, Main.East, Main.North, Main.South }, c => app.Get(() => c.Text));
 				Assert.Equal(new[] { "→", "←", "↓", "↑" }, arrows);
 				Assert.Equal(0.8, Main.S.current.myrates.scale, 6);
