@@ -2,9 +2,13 @@
 // here; the one device listed is a camera looking at the simulated rig's sky: a few stars of
 // different brightness on a dark, slightly noisy background, at the place where the rig's mount
 // points, and a few hot pixels of the sensor. Its settings registers (read through the
-// controller's custom relay) are the sense-up multiplier, the gain and the shutter.
+// controller's custom relay) are the sense-up multiplier, the gain and the shutter. Its crossbar
+// has two video inputs, Composite and S-Video; a plain dialog stands in for the crossbar's
+// property page, picks one and keeps the choice while the program runs (the picture is the same).
 using System;
 using System.Collections;
+using System.Drawing;
+using System.Windows.Forms;
 
 namespace DShow
 {
@@ -92,7 +96,33 @@ namespace DShow.Device
 			for (int c = 0; c < 3; c++) frame[i + c] = (byte)Math.Min(255, frame[i + c] + level);
 		}
 
-		public bool HasCrossbar { get { return false; } }
+		/// <summary>The video inputs of the camera's crossbar, and the one picked.</summary>
+		public static readonly string[] Inputs = { "Composite", "S-Video" };
+		public static int Input = 0;
+
+		public bool HasCrossbar { get { return true; } }
+
+		/// <summary>The crossbar dialog: the video input, taken on OK.</summary>
+		public void ShowCrossbar(IWin32Window owner)
+		{
+			using (Form dialog = new Form())
+			{
+				dialog.Text = "Crossbar - " + Name;
+				dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+				dialog.MinimizeBox = dialog.MaximizeBox = dialog.ShowInTaskbar = false;
+				dialog.ClientSize = new Size(260, 90);
+				Label label = new Label { Text = "Video input", Location = new Point(12, 15), AutoSize = true };
+				ComboBox input = new ComboBox { Name = "input", DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(100, 12), Width = 148 };
+				input.Items.AddRange(Inputs);
+				input.SelectedIndex = Input;
+				Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(92, 52) };
+				Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(173, 52) };
+				dialog.Controls.AddRange(new Control[] { label, input, ok, cancel });
+				dialog.AcceptButton = ok;
+				dialog.CancelButton = cancel;
+				if (dialog.ShowDialog(owner) == DialogResult.OK) Input = input.SelectedIndex;
+			}
+		}
 	}
 
 	public class DsDev

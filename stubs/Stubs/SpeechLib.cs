@@ -1,6 +1,7 @@
 // Stand-in: the SAPI speech library (SpeechLib). There is no speech engine here; two voices, one
 // Japanese and one English, are known by name, and Speak writes what it would say to the
-// standard error stream. Only the members MSGBOX calls.
+// standard error stream (as UTF-8 where the console's own encoding can't hold it). Only the
+// members MSGBOX calls.
 using System;
 
 namespace SpeechLib
@@ -69,7 +70,17 @@ namespace SpeechLib
 
 		public int Speak(string Text, SpeechVoiceSpeakFlags Flags)
 		{
-			Console.Error.WriteLine("[" + (Voice != null ? Voice.name : "default") + "] " + Text);
+			string line = "[" + (Voice != null ? Voice.name : "default") + "] " + Text;
+			System.Text.Encoding console = Console.Error.Encoding;
+			if (console.GetString(console.GetBytes(line)) == line) Console.Error.WriteLine(line);
+			else
+			{
+				// Mono's console is ASCII when the C library lacks the locale: write UTF-8 then.
+				byte[] bytes = System.Text.Encoding.UTF8.GetBytes(line + "\n");
+				System.IO.Stream error = Console.OpenStandardError();
+				error.Write(bytes, 0, bytes.Length);
+				error.Flush();
+			}
 			return 0;
 		}
 	}

@@ -1,8 +1,8 @@
 // Stand-in: the guide controller unit (USB HID and serial). There is no unit here; this one
-// answers the program's commands the way GAPS.md's link codes say and moves the simulated rig:
-// timed pulses (a first reply when the pulse starts, a second when it ends), latch on/off,
-// acceleration, release (shutter line), lock, version, temperature and the custom relay to the
-// camera's settings registers.
+// answers the program's commands with the link codes of the program's NUMERICS.cs and moves the
+// simulated rig: timed pulses (a first reply when the pulse starts, a second when it ends), latch
+// on/off, acceleration, release (shutter line), lock, version, temperature and the custom relay
+// to the camera's settings registers.
 using System;
 using System.IO;
 using System.Text;

@@ -108,6 +108,28 @@ namespace NorvaDor.Tests
 			app.Camera();
 			Assert.Equal(new Point(300, 200), app.Get(() => Main.video.ScopeCenter));
 		}
+
+		[Fact]
+		public void Voice_in_the_settings_speaks_the_alerts()
+		{
+			app.Do(delegate { Main.S.current.my_voice = "English"; Main.S.current.ditherdiameter = 5; });
+			app.Restart();
+			StringWriter said = new StringWriter();
+			TextWriter error = Console.Error;
+			Console.SetError(TextWriter.Synchronized(said));
+			try
+			{
+				// Metcalfe guiding turned on while dithering is set gives an alert, spoken in English.
+				app.Call(Main.video, "Mode_set", Main.video, EventArgs.Empty);
+				Assert.True(ProgramFixture.Wait(() => said.ToString().Contains("[English] You got a Information."), 5000));
+			}
+			finally
+			{
+				Console.SetError(error);
+				app.Call(Main.video, "Mode_set", Main.video, EventArgs.Empty);
+				app.Do(delegate { Main.my_voice = Main.S.current.my_voice = ""; Main.S.current.ditherdiameter = 0; });
+			}
+		}
 	}
 
 	/// <summary>The moving average of the star's positions.</summary>

@@ -12,7 +12,7 @@ namespace NorvaDor
 	{
 		public Thread th;
 		public Lean L;
-		public double time;		// sec
+		public double time;		// ms
 		public bool Bypass;
 		public controllog ctrllog;
 		public bool returncode;

@@ -61,6 +61,14 @@ namespace NorvaDor
 			return device != null && device.HasCrossbar;
 		}
 
+		/// <summary>
+		/// デバイスのクロスバー・ダイアログ（映像入力の選択）を出す
+		/// </summary>
+		public void showCrossbarDialog(IWin32Window owner)
+		{
+			if (hasCrossbarDialog()) device.ShowCrossbar(owner);
+		}
+
 		public void ResizeVideoWindow()
 		{
 			panel.Invalidate();

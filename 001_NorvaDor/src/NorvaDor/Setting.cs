@@ -78,6 +78,9 @@ namespace NorvaDor
 		// リモート
 		public int listenport = 50000;
 		public string clientaddress = "";
+
+		// 警告の声（SAPI の音声の名前。空なら音）
+		public string my_voice = "";
 	}
 
 	/// <summary>

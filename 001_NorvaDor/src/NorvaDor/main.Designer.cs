@@ -161,6 +161,7 @@ namespace NorvaDor
 			this.menuCrossbar.Enabled = false;
 			this.menuCrossbar.Name = "menuCrossbar";
 			this.menuCrossbar.Text = "クロスバー";
+			this.menuCrossbar.Click += new System.EventHandler(this.menuCrossbar_Click);
 			// 
 			// menuDark
 			// 

@@ -69,6 +69,7 @@ namespace NorvaDor
 		private void main_Load(object sender, EventArgs e)
 		{
 			S = new Setting();
+			my_voice = S.current.my_voice;
 			LC = new Language();
 			LC.load_massage(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "language.txt"));
 			this.Text = Language.get_string("α-SGRⅢ");
@@ -351,6 +352,11 @@ namespace NorvaDor
 		public void video_hasCrossbar(bool has)
 		{
 			menuCrossbar.Enabled = has;
+		}
+
+		private void menuCrossbar_Click(object sender, EventArgs e)
+		{
+			if (video.DScap != null) video.DScap.showCrossbarDialog(this);
 		}
 
 		/// <summary>
