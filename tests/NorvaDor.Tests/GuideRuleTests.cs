@@ -40,6 +40,11 @@ namespace NorvaDor.Tests
 			Assert.Equal(300, L.B.backlash, 3);
 			Assert.Equal(0.008, L.B.Xspeed, 6);
 			Assert.Equal(0, L.B.Yspeed, 6);
+			// The learned drift (kept times scale) is taken out in pixels, so the backlash stays.
+			L = samples(20, t => new point(50 + 0.002 * t + (t > 300 ? 0.01 * (t - 300) : 0), 60));
+			L.B.Xfreerun = 0.002 * 0.8;
+			Assert.True(L.analyze());
+			Assert.Equal(300, L.B.backlash, 3);
 
 			Assert.False(samples(4, t => new point(50 + 0.01 * t, 60)).analyze());
 			Assert.True(app.Said("Too few valid samples.", 3000));
@@ -109,6 +114,13 @@ namespace NorvaDor.Tests
 			y = Rig.Y;
 			Assert.True(Main.ctrl.moveTOpoint(center, new point(100, 105)));
 			Assert.InRange(Rig.Y - y, -4.4, -3.6);
+
+			// 1 px is 80 ms, 16 units: under a threshold of 20 nothing is sent.
+			Main.S.current.Xthreshold = 20;
+			x = Rig.X;
+			try { Assert.True(Main.ctrl.moveTOpoint(center, new point(99, 100))); }
+			finally { Main.S.current.Xthreshold = 1; }
+			Assert.InRange(Rig.X - x, -0.2, 0.2);
 
 			// Slack pending on West: 200 ms more does not fit in one pulse, so it is taken up first.
 			Main.LEAN[0].B.Vfactor = 1;

@@ -87,10 +87,14 @@ namespace NorvaDor.Tests
 		[Fact]
 		public void Serial_link_scans_opens_pulses_and_closes()
 		{
-			using (SerialLine line = new SerialLine(3, true))
+			using (SerialLine line = new SerialLine(1, true))
 			using (GenericPort port = new GenericPort((int)GenericPort.Which.COM, new Settings(), Unit.TimeUnitMs))
 			{
 				open_pulse_close(port, line.Port, 4);
+				// A scan closes the open unit, and the port says so.
+				Assert.True(port.open_port(line.Port));
+				Assert.Equal(new object[] { line.Port }, port.get_ports(1).ToArray());
+				Assert.False(port.isOpen);
 			}
 		}
 

@@ -41,6 +41,22 @@ namespace NorvaDor.Tests
 		}
 
 		[Fact]
+		public void Without_a_camera_Metcalfe_points_wait_and_a_device_that_fails_leaves_none()
+		{
+			app.Do(delegate { Main.S.current.VIDEOname = ""; });
+			app.Restart();
+			Assert.Null(Main.video.DScap);
+			app.Do(delegate { Main.video.mtcf.metcalfemode = 1; });
+			try { app.Call(Main.video, "P1_set", Main.video, EventArgs.Empty); }
+			finally { app.Do(delegate { Main.video.mtcf.metcalfemode = 0; }); }
+
+			app.Do(delegate { Main.video.Video_start(new ToolStripMenuItem("gone")); });
+			Assert.True(app.Said("Could not set up the filter graph.", 3000));
+			Assert.Null(Main.video.DScap);
+			app.Camera();
+		}
+
+		[Fact]
 		public void Scope_follows_a_drag_and_the_wheel()
 		{
 			app.Camera();

@@ -83,8 +83,8 @@ namespace DShow
 		[DllImport("ole32.dll")]
 		private static extern int CoCreateInstance(ref Guid clsid, IntPtr pUnkOuter, CLSCTX dwClsContext, ref Guid iid, out IntPtr ptrIf);
 		/// <summary>
-		/// Creates an in-process COM object and returns it wrapped; the raw pointer is released
-		/// after wrapping, so the returned object is the one to keep.
+		/// Creates an in-process COM object and returns it wrapped; the raw pointer and the one
+		/// QueryInterface gave are released after wrapping, so the returned object is the one to keep.
 		/// </summary>
 		public static object CreateDsInstance(ref Guid clsid, ref Guid riid)
 		{
@@ -99,6 +99,7 @@ namespace DShow
 			IntPtr ppv = IntPtr.Zero;
 			num = Marshal.QueryInterface(ptrIf, ref iid, out ppv);
 			object obj2 = EnterpriseServicesHelper.WrapIUnknownWithComObject(ptrIf);
+			if (ppv != IntPtr.Zero) Marshal.Release(ppv);
 			Marshal.Release(ptrIf);
 			return obj2;
 		}

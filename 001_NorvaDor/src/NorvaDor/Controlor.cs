@@ -231,7 +231,7 @@ namespace NorvaDor {
                         // The edge the previous direction stopped on is ignored, so a star left
                         // near that edge does not end the next direction at once.
                         ontheline = OnTheLine(xh, last_ontheline);
-                        if (ontheline > 0 || Environment.TickCount > timeout) break;
+                        if (ontheline > 0 || Environment.TickCount - timeout > 0) break;
                         Thread.Sleep(100);
                     }
                     last_ontheline = ontheline;
@@ -403,9 +403,9 @@ namespace NorvaDor {
             pForm.SetText(pForm.moveC[get_direction(2)].Name, pForm.LC.get_massage("↓"));
             pForm.SetText(pForm.moveC[get_direction(3)].Name, pForm.LC.get_massage("↑"));
 
-            // Opposite directions must land in paired sectors, 0 and 1 or 2 and 3, which differ by
-            // exactly one.
-            returncode = Math.Abs(pForm.LEAN[0].B.actualdirection - pForm.LEAN[1].B.actualdirection) == 1 && ((pForm.S.current.ignore_dec) || Math.Abs(pForm.LEAN[2].B.actualdirection - pForm.LEAN[3].B.actualdirection) == 1);
+            // Opposite directions must land in paired sectors, 0 and 1 or 2 and 3, which differ
+            // only in the lowest bit.
+            returncode = (pForm.LEAN[0].B.actualdirection ^ pForm.LEAN[1].B.actualdirection) == 1 && ((pForm.S.current.ignore_dec) || (pForm.LEAN[2].B.actualdirection ^ pForm.LEAN[3].B.actualdirection) == 1);
             if (returncode == false) {
                 if (pForm.remote != null && pForm.remote.Remote_Connection) {
                     pForm.remote.send("INVALIED");
@@ -557,11 +557,11 @@ namespace NorvaDor {
                 double bl_x = 0, bl_y = 0;
                 if (Lx.B.backlashEnd) bl_x = Lx.B.backlash * XBLreductrate;
                 if ((!pForm.S.current.ignore_dec) && Ly.B.backlashEnd) bl_y = Ly.B.backlash * YBLreductrate;
-                // Both axes use the larger of the two take-up amounts. Each is scaled by its
-                // direction's Xfreerun and subtracted from the wanted displacement.
+                // Both axes use the larger of the two take-up amounts. The drift over that time,
+                // Xfreerun for X and Yfreerun for Y, is subtracted from the wanted displacement.
                 if (bl_x < bl_y) bl_x = bl_y;
                 sX = sX - (Lx.B.Xfreerun * bl_x);
-                eY = eY - (Ly.B.Xfreerun * bl_x);
+                eY = eY - (Ly.B.Yfreerun * bl_x);
 
                 bool Xdonothing = false;
                 bool Ydonothing = pForm.S.current.ignore_dec;
@@ -571,8 +571,8 @@ namespace NorvaDor {
                     // rate 0.8, the time is 1.6.
                     index_i = Xdonothing ? 0 : Lx.B.Vfactor * sX / Lx.B.Xspeed * CurS.Xstaticrate;
                     index_j = Ydonothing ? 0 : Ly.B.Vfactor * eY / Ly.B.Yspeed * CurS.Ystaticrate;
-                    Xdonothing &= (int)(index_i / pForm.minimumcontrolunit) < CurS.Xthreshold;
-                    Ydonothing &= (int)(index_j / pForm.minimumcontrolunit) < CurS.Ythreshold;
+                    Xdonothing |= (int)(index_i / pForm.minimumcontrolunit) < CurS.Xthreshold;
+                    Ydonothing |= (int)(index_j / pForm.minimumcontrolunit) < CurS.Ythreshold;
                 }
                 if (ctrllog != null) {
                     ctrllog.Xaxis.direction = Lx.B.direction;
@@ -681,7 +681,7 @@ namespace NorvaDor {
                                     double rate = (oY == 0) ? 0 : Dy / oY;
                                     if (YDP.lastBLend && Ly.B.backlash > CurS.BLtolerance) {
                                         if (YBLlastcal >= CurS.DRtolerance) {
-                                            YBLreductrate *= 1 + rate * CurS.Xdynamicrate * CurS.BLreductrate;
+                                            YBLreductrate *= 1 + rate * CurS.Ydynamicrate * CurS.BLreductrate;
                                             YBLlastcal = 0;
                                         } else YBLlastcal++;
                                     } else {
@@ -719,7 +719,7 @@ namespace NorvaDor {
                 if (returncode == true) {
                     time = (int)(XDP.time / pForm.minimumcontrolunit);
                     // The pulse is capped at SW_ON - 1 because exactly SW_ON is the latch-on code
-                    // in getCommand. For example, 0.6 s over a 0.005 s unit gives 120, which is
+                    // in getCommand. For example, 600 ms over a 5 ms unit gives 120, which is
                     // sent as 99.
                     if (time >= SW_ON) time = SW_ON - 1;
                     if (XDP.ctrllog != null) XDP.ctrllog.Xaxis.commandtime = time;
@@ -770,9 +770,9 @@ namespace NorvaDor {
                     xc = send(pForm.moveC[DP.L.B.direction], SW_ON);
                     if (xc) {
                         // The backlash value is used directly as milliseconds against
-                        // Environment.TickCount here.
-                        long waittimer = (long)backlash + Environment.TickCount;
-                        while (waittimer > Environment.TickCount) Thread.Sleep(25);
+                        // Environment.TickCount here; the difference survives the tick's wrap.
+                        int waittimer = (int)backlash + Environment.TickCount;
+                        while (waittimer - Environment.TickCount > 0) Thread.Sleep(25);
                         xc = send(pForm.moveC[DP.L.B.direction], SW_OFF);
                     }
                 } else {

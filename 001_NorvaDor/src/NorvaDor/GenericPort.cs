@@ -114,7 +114,7 @@ namespace NorvaDor
 					COM.StopBits = StopBits.One;
                     COM.WriteTimeout = 500;
                     COM.ReadTimeout = 500;
-					COM.DiscardNull = true;
+					COM.DiscardNull = false;
 					COM.DtrEnable = false;
 					COM.RtsEnable = false;
 					COM.Handshake = Handshake.None;
@@ -329,10 +329,9 @@ namespace NorvaDor
 				if (COMreciever != null)
 				{
 					int number = COM.BytesToRead;
-					// stack holds 256 bytes; the read assumes what is pending plus stackpointer
-					// fits.
-					COM.Read(stack, stackpointer, number);
-					stackpointer += number;
+					// stack holds 256 bytes; what does not fit stays pending for the next read, and
+					// only the bytes the read returned are counted.
+					stackpointer += COM.Read(stack, stackpointer, Math.Min(number, stack.Length - stackpointer));
 					// Example: 6 bytes held, the first frame valid: it is handed on, bytes 4-5
 					// move to 0-1 and stackpointer drops to 2, which waits for more.
 					while (stackpointer >= 4)
@@ -1076,6 +1075,7 @@ namespace NorvaDor
 						{
 							if (COM.IsOpen == true)
 							{ COM.Close(); }
+							opened = false;
 
 							if (count > 256)
 								count = 256;

@@ -84,10 +84,12 @@ namespace NorvaDor
 				System.IO.File.Delete(path);
 
 				// type of B's data is book
-				System.IO.Stream s = new System.IO.FileStream(path, System.IO.FileMode.Create);
-				XmlSerializer xz = new XmlSerializer(B.GetType()); // type can be obtained as the type of book currently
-				xz.Serialize(s, B); // XML formed
-				s.Close();
+				using (System.IO.Stream s = new System.IO.FileStream(path, System.IO.FileMode.Create))
+				{
+					XmlSerializer xz = new XmlSerializer(B.GetType()); // type can be obtained as the type of book currently
+					xz.Serialize(s, B); // XML formed
+					s.Close();
+				}
 			}
 			catch (Exception ee)
 			{
@@ -117,11 +119,11 @@ namespace NorvaDor
 
 				// Column 3 is the elapsed time from the first sample in milliseconds, and the X
 				// and Y offsets below take away the free-run drift for that time, so freerun() has
-				// to run before this.
+				// to run before this. The drift is kept times scale, so it is divided back to pixels.
 				vPdeltaP[j, 3] = (B.P.positions[j].t - B.P.positions[0].t).TotalMilliseconds;
-				vPdeltaP[j, 0] = B.P.positions[j].p.x - B.P.positions[0].p.x - B.Xfreerun * vPdeltaP[j, 3];
+				vPdeltaP[j, 0] = B.P.positions[j].p.x - B.P.positions[0].p.x - B.Xfreerun / B.scale * vPdeltaP[j, 3];
 				if (pForm.S.current.ignore_dec) vPdeltaP[j, 1] = 0;
-				else vPdeltaP[j, 1] = B.P.positions[j].p.y - B.P.positions[0].p.y - B.Yfreerun * vPdeltaP[j, 3];
+				else vPdeltaP[j, 1] = B.P.positions[j].p.y - B.P.positions[0].p.y - B.Yfreerun / B.scale * vPdeltaP[j, 3];
 				vPdeltaP[j, 2] = System.Math.Sqrt(vPdeltaP[j, 0] * vPdeltaP[j, 0] + vPdeltaP[j, 1] * vPdeltaP[j, 1]);
 
 				// Is it run out of a scope ?
@@ -254,9 +256,9 @@ namespace NorvaDor
 				// The speed is the offset with the drift added back, divided by the time after
 				// backlash. For example, 6 px at 1500 ms with a backlash of 500 ms gives 0.006
 				// px/ms.
-				k1 += ((vPdeltaP[j, 0] + B.Xfreerun * vPdeltaP[j, 3]) / (vPdeltaP[j, 3] - B.backlash));
+				k1 += ((vPdeltaP[j, 0] + B.Xfreerun / B.scale * vPdeltaP[j, 3]) / (vPdeltaP[j, 3] - B.backlash));
 				if (!pForm.S.current.ignore_dec)
-					k2 += ((vPdeltaP[j, 1] + B.Yfreerun * vPdeltaP[j, 3]) / (vPdeltaP[j, 3] - B.backlash));
+					k2 += ((vPdeltaP[j, 1] + B.Yfreerun / B.scale * vPdeltaP[j, 3]) / (vPdeltaP[j, 3] - B.backlash));
 				++i2;
 			}
 			// ☆平均計算

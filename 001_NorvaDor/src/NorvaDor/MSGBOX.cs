@@ -12,14 +12,16 @@ namespace NorvaDor
 		private static bool Message_ON = false;
 		private static object thisLock = new object();
 		private static SoundPlayer player;
+		// Kept, so an asynchronous announcement is not cut off and the next one can purge it.
+		private static SpVoice spVoice;
 
 		public enum BeepType{
 			SimpleBeep = -1,
 			MB_OK = 0x00000000,
 			MB_System_error = 0x00000010,
-			MB_Information = 0x00000020,
+			MB_Information = 0x00000040,
 			MB_Warning = 0x00000030,
-			MB_Inquiry = 0x00000040
+			MB_Inquiry = 0x00000020
 		}
 
 		[DllImport("user32.dll")]
@@ -62,8 +64,11 @@ namespace NorvaDor
 				// The flag stays set while the modal box blocks, so any Show in that time returns
 				// without showing.
 				Message_ON = true;
-				System.Windows.Forms.MessageBox.Show(owner, msg, title, MessageBoxButtons.OK, ICON);
-				Message_ON = false;
+				try{
+					System.Windows.Forms.MessageBox.Show(owner, msg, title, MessageBoxButtons.OK, ICON);
+				}finally{
+					Message_ON = false;
+				}
 			}
 
 			return;
@@ -127,9 +132,9 @@ namespace NorvaDor
 						// Relative paths resolve against the current directory.
 						case BeepType.MB_OK: file = @".\wave\MB_OK.wav";break;
 						case BeepType.MB_System_error: file = @".\wave\MB_ICONHAND.wav";break;
-						case BeepType.MB_Information: file = @".\wave\MB_ICONQUESTION.wav";break;
+						case BeepType.MB_Information: file = @".\wave\MB_ICONASTERISK.wav";break;
 						case BeepType.MB_Warning: file = @".\wave\MB_ICONEXCLAMATION.wav";break;
-						case BeepType.MB_Inquiry: file = @".\wave\MB_ICONASTERISK.wav";break;
+						case BeepType.MB_Inquiry: file = @".\wave\MB_ICONQUESTION.wav";break;
 						default: file = "";break;
 					}
 					break;
@@ -235,7 +240,7 @@ namespace NorvaDor
 			speak_params speak_param = (speak_params)o;
 		
 			try{
-  				SpVoice spVoice = new SpVoiceClass();
+  				if(spVoice == null) spVoice = new SpVoiceClass();
 			
 				if(speak_param.voice != ""){
 					spVoice.Voice = spVoice.GetVoices("", "name=" + speak_param.voice).Item(0);

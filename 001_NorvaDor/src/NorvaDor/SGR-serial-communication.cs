@@ -349,7 +349,7 @@ namespace NorvaDor
 			{
 				foreach(string key in waittinglist.Keys)
 				{
-					if(((Swaittinglist_value)waittinglist[key]).lifetime <tick)
+					if(((Swaittinglist_value)waittinglist[key]).lifetime - tick < 0)
 						max_can.Add(key);
 				}
 			}
@@ -364,22 +364,28 @@ namespace NorvaDor
 			for(int ix = 0; ix < n; ++ix)
 			{
 				string key = (string)max_can[ix];
-				Swaittinglist_value value = (Swaittinglist_value)waittinglist[key];
-				if(value.waiter != null)
+				lock(waittinglist.SyncRoot)
 				{
-					byte b;
-					// The waiter gets an empty response whose control byte is 0x03 for a
-					// first-response timeout and 0x83 for a second.
-					if(value.first)
-						b = 0x03;
-					else
-						b = 0x83;
-					
-					value.waiter.set_response = new COM_buffer(b, new byte[0] {});
-					value.waiter.unlock(value.first ? 0 : 1);
+					// A reply may have removed or rearmed the entry since it was gathered.
+					if(!waittinglist.ContainsKey(key) || ((Swaittinglist_value)waittinglist[key]).lifetime - tick >= 0)
+						continue;
+					Swaittinglist_value value = (Swaittinglist_value)waittinglist[key];
+					if(value.waiter != null)
+					{
+						byte b;
+						// The waiter gets an empty response whose control byte is 0x03 for a
+						// first-response timeout and 0x83 for a second.
+						if(value.first)
+							b = 0x03;
+						else
+							b = 0x83;
+						
+						value.waiter.set_response = new COM_buffer(b, new byte[0] {});
+						value.waiter.unlock(value.first ? 0 : 1);
+					}
+					// Forced, so an expired two-response entry is dropped rather than rearmed.
+					remove(key, true);
 				}
-				// Forced, so an expired two-response entry is dropped rather than rearmed.
-				remove(key, true);
 			}
 			max_can.Clear();
 			return n;

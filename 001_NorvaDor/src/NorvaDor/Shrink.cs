@@ -70,7 +70,7 @@ namespace NorvaDor {
                 // Fonts follow only the horizontal factor, so a 10pt label at h=0.8 becomes 8pt
                 // whatever v is.
                 if (c.GetType().Name == "Label" || c.GetType().Name == "GroupBox" || c.GetType().Name == "NumericUpDown" || c.GetType().Name == "Button" || c.GetType().Name == "TextBox"){
-                    c.Font = new Font(c.Font.FontFamily, c.Font.Size * (float)h);
+                    c.Font = new Font(c.Font.FontFamily, c.Font.Size * (float)h, c.Font.Style);
                 }
             }
         }

@@ -172,6 +172,7 @@ namespace NorvaDor
 		public void BackPanelClear(Color c)
 		{
 			Backpanel.Image = BAKbm;
+			if (BAKgr != null) BAKgr.Dispose();
 			BAKgr = Graphics.FromImage(BAKbm);
 
 			BAKgr.Clear(c);
@@ -198,11 +199,15 @@ namespace NorvaDor
 			{
 				if (mtcf.metcalfemode != 0)
 				{
-					BAKgr.FillRegion(new SolidBrush(basecolor), r1);
-					BAKgr.FillRegion(new SolidBrush(basecolor), region);
+					using (SolidBrush brush = new SolidBrush(basecolor))
+					{
+						BAKgr.FillRegion(brush, r1);
+						BAKgr.FillRegion(brush, region);
+					}
 				}
 			}
 
+			r1.Dispose();
 			r1 = region.Clone();
 		}
 
@@ -211,14 +216,15 @@ namespace NorvaDor
 			// The previous line is erased only when the bitmap size is unchanged; after a resize
 			// the size is recorded and the old region is not redrawn.
 			if (sizeA == BAKbm.Size)
-				BAKgr.FillRegion(new SolidBrush(basecolor), r2);
+				using (SolidBrush brush = new SolidBrush(basecolor)) BAKgr.FillRegion(brush, r2);
 			else
 				sizeA = BAKbm.Size;
 
-			BAKgr.FillRegion(new SolidBrush(color), region);
+			using (SolidBrush brush = new SolidBrush(color)) BAKgr.FillRegion(brush, region);
 
 			Backpanel.Invalidate();
 
+			r2.Dispose();
 			r2 = region.Clone();
 		}
 
@@ -255,6 +261,7 @@ namespace NorvaDor
 					MSGBOX.Show(pForm.LC.get_massage("フィルタ・グラフの設定に失敗しました。"), this.Text, MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), this);
 
 					DScap.Dispose();
+					DScap = null;
 					return success;
 				}
 
@@ -353,10 +360,8 @@ namespace NorvaDor
 				pForm.GetBackColor("Leanning") == Color.DimGray && pForm.GetBackColor("manual") == Color.DimGray)
 			{
 				// A standard wheel notch of 120 changes the scope fraction by 0.0125; range_change
-				// then clamps it to 0.05..1.
-				scopeRange += e.Delta / 9600.0;
-
-				range_change(scopeRange);
+				// then clamps it to 0.05..1 and keeps it only when the scope still fits the frame.
+				range_change(scopeRange + e.Delta / 9600.0);
 			}
 		}
 
@@ -424,7 +429,8 @@ namespace NorvaDor
 		public void move_scope(int X, int Y)
 		{
 			// Clamps the centre so the half-width square stays in the frame; for example W 64 and
-			// X 10 give X 32.
+			// X 10 give X 32. Without a capture there is no scope to move.
+			if (DScap == null) return;
 			if (X - DScap.W / 2 < 0)
 				X = DScap.W / 2;					//current = center >>>> lefttop
 			else if (X + DScap.W / 2 >= DScap.videoWidth)
@@ -722,13 +728,13 @@ namespace NorvaDor
 
 		public void P1_set(object sender, EventArgs e)
 		{
-			if (mtcf.metcalfemode == 1)
+			if (mtcf.metcalfemode == 1 && DScap != null)
 				mtcf.P1 = new Point(this.DScap.X, this.DScap.Y);
 		}
 
 		public void P2_set(object sender, EventArgs e)
 		{
-			if (mtcf.metcalfemode == 1)
+			if (mtcf.metcalfemode == 1 && DScap != null)
 				mtcf.P2 = new Point(this.DScap.X, this.DScap.Y);
 		}
 
@@ -1136,6 +1142,7 @@ namespace NorvaDor
 			// is taken after 10 tries, or once the 5 s timer has discarded it.
 			if (CAPbmclone == null || trycount >= 10)
 			{
+				if (CAPbmclone != null) CAPbmclone.Dispose();
 				CAPbmclone = this.bitmap;
 				trycount = 0;
 			}

@@ -182,7 +182,7 @@ namespace NorvaDor
 				foreach (ushort sequence in waittinglist.Keys)
 				{
 					waittinglist_value temp = (waittinglist_value)waittinglist[sequence];
-					if (temp.lifetime < tick)
+					if (temp.lifetime - tick < 0)
 					{
 						purge.Add(sequence);
 					}
@@ -195,13 +195,19 @@ namespace NorvaDor
 			
 			for (int i = 0; i < purge.Count; i++)
 			{
-				waittinglist_value value = (waittinglist_value)waittinglist[(ushort)purge[i]];
-				if( value.waiter != null )
+				lock (waittinglist.SyncRoot)
 				{
-					value.waiter.set_response = new COM_buffer( (int)NUMERICS.ERRORS.RES.TOUT, new byte[0] );
-                    value.waiter.unlock();
+					// A reply may have taken the entry since it was gathered.
+					if (!waittinglist.ContainsKey((ushort)purge[i]))
+						continue;
+					waittinglist_value value = (waittinglist_value)waittinglist[(ushort)purge[i]];
+					if( value.waiter != null )
+					{
+						value.waiter.set_response = new COM_buffer( (int)NUMERICS.ERRORS.RES.TOUT, new byte[0] );
+						value.waiter.unlock();
+					}
+					remove((ushort)purge[i], true);
 				}
-				remove((ushort)purge[i], true);
 			}
 			purge.Clear();
 
@@ -301,8 +307,8 @@ namespace NorvaDor
 				if (temp.waiter != null)
 				{
 					// The entry is removed before the waiter is woken, so purge cannot also time
-					// it out afterwards.
-					waittinglist.remove(seq, false);
+					// it out afterwards; an entry purge took first already has its answer.
+					if (!waittinglist.remove(seq, false)) return;
 					temp.waiter.set_response = new COM_buffer(args.data[0], data);
 					temp.waiter.unlock();
 				}

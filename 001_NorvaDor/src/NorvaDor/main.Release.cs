@@ -146,7 +146,7 @@ namespace NorvaDor
 
 		private static void wait(int ms, ReleaseSequence rel)
 		{
-			for (int end = Environment.TickCount + ms; Environment.TickCount < end && !rel.Stop; ) Thread.Sleep(50);
+			for (int end = Environment.TickCount + ms; end - Environment.TickCount > 0 && !rel.Stop; ) Thread.Sleep(50);
 		}
 
 		/// <summary>
@@ -166,7 +166,7 @@ namespace NorvaDor
 		/// </summary>
 		private void settle(ReleaseSequence rel)
 		{
-			for (int end = Environment.TickCount + 60000; Environment.TickCount < end && !rel.Stop && (lockon || lockon_wait); )
+			for (int end = Environment.TickCount + 60000; end - Environment.TickCount > 0 && !rel.Stop && (lockon || lockon_wait); )
 			{
 				position p = video.P.getaverage(S, 1, 0);
 				if (lockon && p.p.x >= 0 && ctrl.near_check(CenterPoint, p.p)) break;

@@ -83,7 +83,7 @@ namespace NorvaDor {
           while (sok.Connected) {
             len = sok.Available;
             if (len > 0) {
-              try { i = sok.Receive(bytes, 0, len, SocketFlags.None); }
+              try { i = sok.Receive(bytes, 0, Math.Min(len, bytes.Length), SocketFlags.None); }
               catch { i = 0; }
               if (i > 0) {
                 data_analize(bytes, i);
