@@ -23,6 +23,10 @@ namespace b_SGR {
         private static PropertyInfo[] Propertys = new PropertyInfo[1];
         private ConstructorInfo constructor;
         private string path = "";
+        /// <summary>
+        /// The add-in instance this object's link made; only its owner disposes it.
+        /// </summary>
+        private object linked;
 
         enum method
         {
@@ -37,7 +41,7 @@ namespace b_SGR {
             link();
         }
         ~Utilities() {
-            dispose();
+            if (instance == linked) dispose();
         }
         bool link() {
             FileInfo dllfile = new FileInfo(path);
@@ -59,6 +63,7 @@ namespace b_SGR {
                             // The add-in needs a public parameterless constructor.
                             constructor = t.GetConstructor(new Type[] { });
                             instance = constructor.Invoke(new object[] { });
+                            linked = instance;
 
                             if (instance != null) return true;
                         }
@@ -73,7 +78,7 @@ namespace b_SGR {
             try {
                 if (instance != null) {
                     MethodInfo m = Methods[(int)method.Dispose];
-                    if (m != null) m.Invoke(instance, new object[] { });
+                    try { if (m != null) m.Invoke(instance, new object[] { }); } catch { }
                     instance = null;
                     constructor = null;
                     Methods = null;

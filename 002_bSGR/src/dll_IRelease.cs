@@ -80,15 +80,15 @@ namespace b_SGR
             try {
                 // File.Delete does not throw when the file is absent, so the first save works.
                 File.Delete(filename);
-                Stream s;
-                s = new FileStream(
+                using (Stream s = new FileStream(
                     filename,
-                    System.IO.FileMode.Create);
+                    System.IO.FileMode.Create)) {
 
-                System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(type);
-                //シリアル化して書き込む
-                xs.Serialize(s, obj);
-                s.Close();
+                    System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(type);
+                    //シリアル化して書き込む
+                    xs.Serialize(s, obj);
+                    s.Close();
+                }
             }
             catch (Exception ex) { MessageBox.Show(ex.ToString()); }
         }
@@ -101,15 +101,15 @@ namespace b_SGR
             Object obj;
             string filename = get_root() + inifile;
             try {
-                Stream s;
-                s = new FileStream(
+                using (Stream s = new FileStream(
                     filename,
-                    System.IO.FileMode.Open);
+                    System.IO.FileMode.Open)) {
 
-                System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(type);
-                //逆シリアル化してオブジェクトを取得する
-                obj = Convert.ChangeType(xs.Deserialize(s), type);
-                s.Close();
+                    System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(type);
+                    //逆シリアル化してオブジェクトを取得する
+                    obj = Convert.ChangeType(xs.Deserialize(s), type);
+                    s.Close();
+                }
             } catch {
                 // GetConstructor returns null when there is no public parameterless constructor,
                 // and Invoke on null then throws out of this method.
@@ -297,7 +297,7 @@ namespace b_SGR
             try {
                 if (instance != null) {
                     MethodInfo m = Methods[(int)method.dispose];
-                    if (m != null) m.Invoke(instance, new object[] { });
+                    try { if (m != null) m.Invoke(instance, new object[] { }); } catch { }
                     instance = null;
                     constructor = null;
                     // Member tables are refilled with empty arrays rather than null, so later

@@ -87,6 +87,10 @@ namespace b_SGR
         private ConstructorInfo constructor;
         private string path = "";
         private string COM = "";
+        /// <summary>
+        /// The add-in instance this object's link made; only its owner disposes it.
+        /// </summary>
+        private object linked;
         enum method
         {
             GuideDirections = 0,
@@ -126,11 +130,11 @@ namespace b_SGR
             link();
         }
         /// <summary>
-        /// The finalizer disposes the shared static instance, which may belong to a newer Telescope
-        /// object.
+        /// The finalizer disposes the shared static instance only while it is the one this object
+        /// made, so a newer Telescope object keeps its own.
         /// </summary>
         ~Telescope() {
-            dispose();
+            if (instance == linked) dispose();
         }
         bool link() {
             FileInfo dllfile = new FileInfo(this.path);
@@ -155,6 +159,7 @@ namespace b_SGR
                             }
                             constructor = t.GetConstructor(new Type[] { typeof(string) });
                             instance = constructor.Invoke(new object[] { COM });
+                            linked = instance;
 
                             if (instance != null) return true;
                         }
@@ -173,7 +178,7 @@ namespace b_SGR
             try {
                 if (instance != null) {
                     MethodInfo m = Methods[(int)method.Dispose];
-                    if (m != null) m.Invoke(instance, new object[] { });
+                    try { if (m != null) m.Invoke(instance, new object[] { }); } catch { }
                     instance = null;
                     constructor = null;
                     Methods = null;
@@ -202,6 +207,7 @@ namespace b_SGR
                     Property == (int)property.CanSetRightAscensionRate ||
                     Property == (int)property.has_telescope ||
                     Property == (int)property.Connected ||
+                    Property == (int)property.AtPark ||
                     Property == (int)property.IsPulseGuiding) {
                     return false;
                 } else throw new Exception("No Property");

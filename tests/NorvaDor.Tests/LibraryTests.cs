@@ -22,11 +22,23 @@ namespace NorvaDor.Tests
 
 		static string Addins { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "addins"); } }
 
+		/// <summary>A proxy made after an older one was dropped, and the older one then finalized.</summary>
+		static T newer_than_a_collected_one<T>(Func<T> make)
+		{
+			Thread older = new Thread(delegate () { make(); });
+			older.Start();
+			older.Join();
+			T newer = make();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			return newer;
+		}
+
 		[Fact]
 		public void Telescope_pulse_moves_the_simulated_mount_that_way()
 		{
 			Rig.DriftX = Rig.DriftY = 0;
-			Telescope scope = new Telescope(Path.Combine(Addins, "ASCOMbridge.dll"), "Simulator.Telescope");
+			Telescope scope = newer_than_a_collected_one(() => new Telescope(Path.Combine(Addins, "ASCOMbridge.dll"), "Simulator.Telescope"));
 			Assert.True(scope.has_telescope);
 			scope.Connected = true;
 			Assert.True(scope.Connected);
@@ -54,7 +66,7 @@ namespace NorvaDor.Tests
 			Assert.False(scope.has_telescope);
 			Assert.False(scope.CanPulseGuide);
 			Assert.False(scope.Connected);
-			Assert.Equal("No Property", Assert.Throws<Exception>(() => scope.AtPark).Message);
+			Assert.Equal("No Property", Assert.Throws<Exception>(() => scope.GuideRateDeclination).Message);
 			Assert.Equal("No Method", Assert.Throws<Exception>(() => scope.GuideDirections("guideWest")).Message);
 		}
 
@@ -99,7 +111,7 @@ namespace NorvaDor.Tests
 		[Fact]
 		public void Utilities_chooses_through_the_chooser_addin()
 		{
-			Utilities chooser = new Utilities(Path.Combine(Addins, "ASCOMbridge.dll"));
+			Utilities chooser = newer_than_a_collected_one(() => new Utilities(Path.Combine(Addins, "ASCOMbridge.dll")));
 			Assert.Equal("Telescope", chooser.DeviceType);
 			Assert.Equal("Simulator.Telescope", chooser.Choose(""));
 		}
