@@ -171,8 +171,11 @@ namespace NorvaDor
 
 		public void BackPanelClear(Color c)
 		{
+			// A backdrop that a resize replaced is let go once the panel shows the new one.
+			Image old = Backpanel.Image;
 			Backpanel.Image = BAKbm;
 			if (BAKgr != null) BAKgr.Dispose();
+			if (old != null && old != BAKbm) old.Dispose();
 			BAKgr = Graphics.FromImage(BAKbm);
 
 			BAKgr.Clear(c);
