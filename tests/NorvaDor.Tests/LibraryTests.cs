@@ -11,7 +11,7 @@ using Xunit;
 namespace NorvaDor.Tests
 {
 	/// <summary>
-	/// The add-in interface library (002_bSGR) with the add-in stand-ins. A window is shown on the
+	/// The add-in interface library (b_SGR) with the add-in stand-ins. A window is shown on the
 	/// program's UI thread, as the program would (Mono's forms keep to one UI thread).
 	/// </summary>
 	[Collection("program")]
