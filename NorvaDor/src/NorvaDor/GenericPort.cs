@@ -37,7 +37,7 @@ namespace NorvaDor
 		/// fixed, bytes 1-2 take the first 4-byte frame and bytes 3-4 the second. temp[1] == 0
 		/// means no first half is held yet.
 		/// </summary>
-		byte[] temp = new byte[6] { 0x74, 0, 0, 0, 0, 0x0d };
+		byte[] temp = new byte[6] { (byte)NUMERICS.CONTROL.PLEASE_LOOK, 0, 0, 0, 0, 0x0d };
 		/// <summary>
 		/// Receive buffer for serial bytes not yet framed; stackpointer is the count of valid bytes
 		/// from index 0.

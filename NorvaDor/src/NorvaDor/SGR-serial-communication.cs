@@ -376,7 +376,7 @@ namespace NorvaDor
 						// The waiter gets an empty response whose control byte is 0x03 for a
 						// first-response timeout and 0x83 for a second.
 						if(value.first)
-							b = 0x03;
+							b = (byte)NUMERICS.ERRORS.COMERR.TOUT;
 						else
 							b = 0x83;
 						
@@ -601,7 +601,7 @@ namespace NorvaDor
 					{
 						Swaittinglist_value value = waittinglist.get_Value(key);
 						if(value.waiter != null){
-							value.waiter.set_response = new COM_buffer(0, nd);
+							value.waiter.set_response = new COM_buffer((byte)NUMERICS.CONTROL.REG, nd);
 							value.waiter.unlock(value.first ? 0: 1);
 						}
 						// Not forced, so a two-response command stays and now waits for its second
@@ -1042,21 +1042,21 @@ namespace NorvaDor
 							}
 							//ここまで
 						}
-						obuf.control = 0;
+						obuf.control = (byte)NUMERICS.CONTROL.REG;
 					}
 					else
 					{
-						obuf.control = 0xff;
+						obuf.control = (byte)NUMERICS.ERRORS.COMMERR.OTHER;
 					}
 				}
 				else
 				{
-					obuf.control = 0xff;
+					obuf.control = (byte)NUMERICS.ERRORS.COMMERR.OTHER;
 				}
 			}
 			else
 			{
-				obuf.control = 0xff;
+				obuf.control = (byte)NUMERICS.ERRORS.COMMERR.OTHER;
 			}
 		}
 	}
