@@ -308,9 +308,7 @@ namespace b_SGR
         public void MoveAxis(double rate) {
             if (instance != null && Methods[(int)method.MoveAxis] != null) {
                 try {
-                    try {
-                        Methods[(int)method.MoveAxis].Invoke(instance, new object[] { rate });
-                    } catch (System.Exception) { }
+                    Methods[(int)method.MoveAxis].Invoke(instance, new object[] { rate });
                 } catch (System.Exception) { }
             } else throw new Exception("No Method");
         }

@@ -126,7 +126,7 @@ namespace NorvaDor {
             }
             // Only the low seven bits of the reply's control byte carry the result code, and zero
             // there means success.
-            returncode = (rbuf.control & 0x7F) != 0 ? false : true;
+            returncode = (rbuf.control & 0x7F) == 0;
             if (mp != null) {
                 // A time of zero or less ends a latched move and clears the highlight.
                 if (timeunit <= 0) mp.still = false;

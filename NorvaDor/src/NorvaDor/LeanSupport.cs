@@ -94,7 +94,7 @@ namespace NorvaDor
 			catch (Exception ee)
 			{
 				MSGBOX.Show(ee.ToString() , pForm.Text,
-					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_System_error, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_System_error, pForm.my_voice), pForm);
 			}
 		}
 
@@ -134,7 +134,7 @@ namespace NorvaDor
 						pForm.remote.send("UNANALYZABLE");
 					else
 						MSGBOX.Show(pForm.LC.get_massage("スコープ外に出ました。解析不能です。"), pForm.Text,
-						MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+						MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 					return false;
 				}
 				++ix;
@@ -147,7 +147,7 @@ namespace NorvaDor
 					pForm.remote.send("UNANALYZABLE");
 				else
 					MSGBOX.Show(pForm.LC.get_massage("有効なサンプルがありません。"), pForm.Text,
-					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 				return false;
 			}
 
@@ -172,7 +172,7 @@ namespace NorvaDor
 					pForm.remote.send("UNANALYZABLE");
 				else
 					MSGBOX.Show(pForm.LC.get_massage("制御感度が低過ぎます。"), pForm.Text,
-					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 				return false;
 			}
 
@@ -203,7 +203,7 @@ namespace NorvaDor
 					pForm.remote.send("UNANALYZABLE");
 				else
 					MSGBOX.Show(pForm.LC.get_massage("有効な測定点が少なすぎます。"), pForm.Text,
-					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 				return false;
 			}
 			// 最小二乗法を実行
@@ -214,7 +214,7 @@ namespace NorvaDor
 					pForm.remote.send("UNANALYZABLE");
 				else
 					MSGBOX.Show(pForm.LC.get_massage("データが異常です。"), pForm.Text,
-					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 				return false;
 			}
 			kD = (i2 * k4 - k3 * k1);
@@ -243,7 +243,7 @@ namespace NorvaDor
 					pForm.remote.send("UNANALYZABLE");
 				else
 					MSGBOX.Show(pForm.LC.get_massage("有効な測定点が少なすぎます。"), pForm.Text,
-					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 				return false;
 			}
 
@@ -268,7 +268,7 @@ namespace NorvaDor
 					pForm.remote.send("UNANALYZABLE");
 				else
 					MSGBOX.Show(pForm.LC.get_massage("有効な測定点が少なすぎます。"), pForm.Text,
-					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 				return false;
 			}
 			B.Xspeed = k1 / i2;
@@ -317,7 +317,7 @@ namespace NorvaDor
 							pForm.remote.send("UNANALYZABLE");
 						else
 							MSGBOX.Show(pForm.LC.get_massage("スコープ外に出ました。解析不能です。"), pForm.Text,
-							MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+							MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 						return false;
 					}
 					++ix;
@@ -332,7 +332,7 @@ namespace NorvaDor
 						pForm.remote.send("UNANALYZABLE");
 					else
 						MSGBOX.Show(pForm.LC.get_massage("有効な測定点が少なすぎます。"), pForm.Text,
-						MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), (System.Windows.Forms.Form)pForm);
+						MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice), pForm);
 					return false;
 				}
 

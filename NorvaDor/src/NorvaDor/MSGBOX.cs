@@ -58,9 +58,6 @@ namespace NorvaDor
 					return;
 				}
 				
-				if(title == ""){
-					title = "";
-				}
 				// The flag stays set while the modal box blocks, so any Show in that time returns
 				// without showing.
 				Message_ON = true;

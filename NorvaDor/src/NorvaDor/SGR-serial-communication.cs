@@ -60,7 +60,7 @@ namespace NorvaDor
 
 		static Scommand() 
 		{
-			string[,] sss = 
+			cmd_rsp = new string[,]
 				{
 					{"ini", "iok", "v**", "0x00"},
 					{"lck", "lck", "", "0x01"},
@@ -88,8 +88,6 @@ namespace NorvaDor
 					{"ron", "ron", "", "0x61"},
 					{"rof", "rof", "", "0x62"}
 				};
-		
-			cmd_rsp = sss;
 		}
 	}
 
@@ -620,11 +618,9 @@ namespace NorvaDor
 			if(s.Length == 0)
 				return false;
 
-			byte[] rps = new byte[3];
-
 			string use = first ? s[1] : s[2];
 
-			rps =  System.Text.Encoding.ASCII.GetBytes(use);
+			byte[] rps = System.Text.Encoding.ASCII.GetBytes(use);
 			
 			bool b = true;
 			

@@ -38,7 +38,7 @@ namespace NorvaDor {
                 if (c.Controls.Count > 0) {
                     foreach (Control d in c.Controls) {
                         if (d.GetType().Name == "TabPage"){
-                            foreach (Control d2 in ((TabPage)d).Controls) {
+                            foreach (Control d2 in d.Controls) {
                                 LOOX(d2, v, h);
                             }
                         }

@@ -380,8 +380,8 @@ namespace NorvaDor
 				{
 					// Panel pixels are mapped to video pixels by integer arithmetic, so the result
 					// is rounded down.
-					int X = pX * (int)DScap.videoWidth / videoPanel.Width;
-					int Y = pY * (int)DScap.videoHeight / videoPanel.Height;
+					int X = pX * DScap.videoWidth / videoPanel.Width;
+					int Y = pY * DScap.videoHeight / videoPanel.Height;
 
 					move_scope(X, Y);
 				}
@@ -955,11 +955,11 @@ namespace NorvaDor
 
 					if (CurS.darkpoint)
 					{
-						if (total < ide1) ii = (765 - total) * (double)CurS.sensitization;
+						if (total < ide1) ii = (765 - total) * CurS.sensitization;
 					}
 					else
 					{
-						if (total > ide1) ii = total * (double)CurS.sensitization;
+						if (total > ide1) ii = total * CurS.sensitization;
 					}
 
 					if (ii > 0)
@@ -1006,7 +1006,7 @@ namespace NorvaDor
 
 			double r = 0;
 			if (weight > 0)
-				r = Math.Abs((cmax - cmin) / (double)(765));
+				r = Math.Abs((cmax - cmin) / 765.0);
 
 			position O = new position(DateTime.Now, new point(m00, m01), r);
 
@@ -1035,7 +1035,7 @@ namespace NorvaDor
 				int c = (BD.Stride * iy + length * ix);
 				this.bright.Blue = p[c++];
 				this.bright.Green = p[c++];
-				this.bright.Red = p[c++]; ;
+				this.bright.Red = p[c++];
 
 				this.bright.grayscale();
 			}
@@ -1054,10 +1054,10 @@ namespace NorvaDor
 			// len2 to len1 pixels from the centroid and are clipped to the frame.
 			if (ix > 0 && iy > 0)
 			{
-				for (y = (iy - len1) < 0 ? 0 : (int)(iy - len1); y <= ((iy - len2) < BD.Height ? (iy - len2) : BD.Height - 1); y++) aset(p, BD.Stride, length, ix, y);
-				for (y = (iy + len2) < 0 ? 0 : (int)(iy + len2); y <= ((iy + len1) < BD.Height ? (iy + len1) : BD.Height - 1); y++) aset(p, BD.Stride, length, ix, y);
-				for (x = (ix - len1) < 0 ? 0 : (int)(ix - len1); x <= ((ix - len2) < BD.Width ? (ix - len2) : BD.Width - 1); x++) aset(p, BD.Stride, length, x, iy);
-				for (x = (ix + len2) < 0 ? 0 : (int)(ix + len2); x <= ((ix + len1) < BD.Width ? (ix + len1) : BD.Width - 1); x++) aset(p, BD.Stride, length, x, iy);
+				for (y = (iy - len1) < 0 ? 0 : iy - len1; y <= ((iy - len2) < BD.Height ? (iy - len2) : BD.Height - 1); y++) aset(p, BD.Stride, length, ix, y);
+				for (y = (iy + len2) < 0 ? 0 : iy + len2; y <= ((iy + len1) < BD.Height ? (iy + len1) : BD.Height - 1); y++) aset(p, BD.Stride, length, ix, y);
+				for (x = (ix - len1) < 0 ? 0 : ix - len1; x <= ((ix - len2) < BD.Width ? (ix - len2) : BD.Width - 1); x++) aset(p, BD.Stride, length, x, iy);
+				for (x = (ix + len2) < 0 ? 0 : ix + len2; x <= ((ix + len1) < BD.Width ? (ix + len1) : BD.Width - 1); x++) aset(p, BD.Stride, length, x, iy);
 			}
 
 			bitmap.UnlockBits(BD);
@@ -1178,8 +1178,8 @@ namespace NorvaDor
 				int height2 = BD.Height;
 				int stride = BD.Stride;
 
-				int scopeHH = (int)DScap.H / 2;
-				int scopeHW = (int)DScap.W / 2;
+				int scopeHH = DScap.H / 2;
+				int scopeHW = DScap.W / 2;
 
 				// Candidate centres stay at least half a scope size from every edge, so the scope
 				// placed on the result fits the frame.
@@ -1269,11 +1269,11 @@ namespace NorvaDor
 						total = A[width * y + x];
 						if (CurS.darkpoint)
 						{
-							if (total < ide1) ii = (765 - total) * (double)CurS.sensitization;
+							if (total < ide1) ii = (765 - total) * CurS.sensitization;
 						}
 						else
 						{
-							if (total > ide1) ii = total * (double)CurS.sensitization;
+							if (total > ide1) ii = total * CurS.sensitization;
 						}
 
 						if (ii > 0)
@@ -1342,11 +1342,11 @@ namespace NorvaDor
 							// through the loop finds another star.
 							if (CurS.darkpoint)
 							{
-								pt[idx] = pt[idx + 1] = (byte)(pt[idx + 2] = 255);
+								pt[idx] = pt[idx + 1] = pt[idx + 2] = 255;
 							}
 							else
 							{
-								pt[idx] = pt[idx + 1] = (byte)(pt[idx + 2] = 0);
+								pt[idx] = pt[idx + 1] = pt[idx + 2] = 0;
 							}
 						}
 					}
@@ -1362,7 +1362,7 @@ namespace NorvaDor
 
 				// Rejected objects stay masked and the search runs again, up to about 100 retries;
 				// DoEvents keeps the UI responding meanwhile.
-				if (this.CurS.omit_bigstar && n2 > 0 && ((double)n1 / (double)n2) > this.CurS.starsize)
+				if (this.CurS.omit_bigstar && n2 > 0 && ((double)n1 / n2) > this.CurS.starsize)
 				{
 					if (n++ >= 100) break;
 					Application.DoEvents();

@@ -296,7 +296,7 @@ namespace NorvaDor
 			{
 				// Bytes 1-2 carry the sequence big-endian, e.g. 0x01,0x02 gives 258; byte 0
 				// becomes the response control, and the rest is data.
-				ushort seq = (ushort)((args.data[1] * 256 + args.data[2]));
+				ushort seq = (ushort)(args.data[1] * 256 + args.data[2]);
 				byte[] data = new byte[length - 3];
 				int i;
 				for (i = 0; i < data.Length; i++)

@@ -141,8 +141,8 @@ namespace NorvaDor
 			{
 				// dx and dy are in pixels per millisecond. For example, 60 px in 1 minute gives
 				// 60/60000, which is 0.001.
-				dx = (double)(met.P2.X - met.P1.X) / (double)(((met.Interval) * 60 * 1000));
-				dy = (double)(met.P2.Y - met.P1.Y) / (double)(((met.Interval) * 60 * 1000));
+				dx = (double)(met.P2.X - met.P1.X) / (met.Interval * 60 * 1000);
+				dy = (double)(met.P2.Y - met.P1.Y) / (met.Interval * 60 * 1000);
 			}
 			else
 			{

@@ -116,7 +116,7 @@ namespace NorvaDor {
       MouseEventArgs e = new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0);
       bool retVal = true;
       string reply = "ACCEPTED.";
-      bool relinwork = ((pForm.release_group.Enabled == true) && pForm.releaseThread != null && pForm.releaseThread.IsAlive == true) ? true : false;
+      bool relinwork = (pForm.release_group.Enabled == true) && pForm.releaseThread != null && pForm.releaseThread.IsAlive == true;
 
       switch (com[0]) {
         case "SHOOT": if (pForm.release_group.Enabled == true) { pForm.release_Click(this, new EventArgs()); } else { retVal = false; } break;
@@ -239,12 +239,11 @@ namespace NorvaDor {
         pForm.LEAN[i].B.scale = newrates.scale;
       }
       set.cur_tel_EAST = east;
-      int a4 = 4;
-      if (pForm.LEAN[a4] == null) {
-        pForm.LEAN[a4] = new Lean(pForm, a4, set.leanningCount);
+      if (pForm.LEAN[4] == null) {
+        pForm.LEAN[4] = new Lean(pForm, 4, set.leanningCount);
       }
-      pForm.LEAN[a4].B.Xspeed = newrates.Xfreerun;
-      pForm.LEAN[a4].B.Yspeed = newrates.Yfreerun;
+      pForm.LEAN[4].B.Xspeed = newrates.Xfreerun;
+      pForm.LEAN[4].B.Yspeed = newrates.Yfreerun;
       if (pForm.ctrl.adjust()) {
         pForm.video.set_scopesize(newrates.scopeRange);
         pForm.leaned = false; pForm.SetBackColor("Leanning", System.Drawing.Color.DarkOrange);

@@ -40,7 +40,7 @@ namespace USB_HID_port
 			{
 				// Byte 1 holds the payload length and the payload starts at byte 2, e.g. {id, 3,
 				// a, b, c, ...} gives {a, b, c}. Byte 1 plus 2 must not exceed the buffer length.
-				byte[] arr = new byte[(int)arrData[1]];
+				byte[] arr = new byte[arrData[1]];
 				for(int i=0; i<arr.Length; i++){
 					arr[i] = arrData[i+2];
 				}
