@@ -89,19 +89,19 @@ namespace DShow
 		public static object CreateDsInstance(ref Guid clsid, ref Guid riid)
 		{
 			IntPtr ptrIf;
-			int num = CoCreateInstance(ref clsid, IntPtr.Zero, CLSCTX.Inproc, ref riid, out ptrIf);
-			if ((num != 0) || (ptrIf == IntPtr.Zero))
+			int hr = CoCreateInstance(ref clsid, IntPtr.Zero, CLSCTX.Inproc, ref riid, out ptrIf);
+			if ((hr != 0) || (ptrIf == IntPtr.Zero))
 			{
 				// A failing HRESULT throws here.
-				Marshal.ThrowExceptionForHR(num);
+				Marshal.ThrowExceptionForHR(hr);
 			}
 			Guid iid = new Guid("00000000-0000-0000-C000-000000000046");
 			IntPtr ppv = IntPtr.Zero;
-			num = Marshal.QueryInterface(ptrIf, ref iid, out ppv);
-			object obj2 = EnterpriseServicesHelper.WrapIUnknownWithComObject(ptrIf);
+			hr = Marshal.QueryInterface(ptrIf, ref iid, out ppv);
+			object obj = EnterpriseServicesHelper.WrapIUnknownWithComObject(ptrIf);
 			if (ppv != IntPtr.Zero) Marshal.Release(ppv);
 			Marshal.Release(ptrIf);
-			return obj2;
+			return obj;
 		}
 	}
 }

@@ -1013,7 +1013,7 @@ namespace NorvaDor
 			{
 				object pipe = null;
 
-				COM_buffer timeout = new COM_buffer((int)NUMERICS.USBCOM.ACCEPT,0);
+				COM_buffer accept = new COM_buffer((int)NUMERICS.USBCOM.ACCEPT,0);
 				COM_buffer clear = new COM_buffer((int)NUMERICS.USBCOM.REFUSE, 0);
 
 				switch (which)
@@ -1041,7 +1041,7 @@ namespace NorvaDor
 										if (get)
 										{
 											HIDreciever.device = HID.SpecifiedDevice;
-											hid.set_command = timeout;
+											hid.set_command = accept;
 											hid.start(force);
 											if (hid.get_response.control == (int)NUMERICS.CONTROL.REG)
 											{
@@ -1093,7 +1093,7 @@ namespace NorvaDor
 									{
 										COM.Open();
 
-										com.set_command = timeout;
+										com.set_command = accept;
 										COMreciever.device = COM;
 										com.start(force);
 

@@ -831,11 +831,11 @@ namespace NorvaDor
 
 			int x, y, idx;
 
-			double ide1 = 0.0;
-			double ide2 = 0.0;
+			double threshold = 0.0;
+			double sumx = 0.0;
 			double weight = 0.0;
-			double m10 = 0.0;
-			double m00, m01;
+			double sumy = 0.0;
+			double cx, cy;
 			int total;
 			int max = int.MinValue;
 			int min = int.MaxValue;
@@ -850,15 +850,15 @@ namespace NorvaDor
 
 			double sigma = 0.0;
 
-			bool B1 = false;
-			bool B2 = false;
+			bool bell_track = false;
+			bool bell_peak = false;
 
 			if (CurS.UseBellcurve)
 			{
 				sigma = BD.Width * (CurS.Bellcurvewidth / 100.0);
 
-				B1 = pForm.tracking;
-				B2 = !pForm.tracking;
+				bell_track = pForm.tracking;
+				bell_peak = !pForm.tracking;
 			}
 
 			byte* p0 = (byte*)BD.Scan0;
@@ -882,7 +882,7 @@ namespace NorvaDor
 					// While tracking, each pixel is scaled by a Gaussian centred on the previous
 					// track point, so a brighter star elsewhere cannot take over; cmax and cmin
 					// above are still taken from the unweighted values.
-					if (B1)
+					if (bell_track)
 					{
 						double difx = old_track.X - x;
 						double dify = old_track.Y - y;
@@ -902,14 +902,14 @@ namespace NorvaDor
 			// Threshold between min and max; for example min 30, max 630 and level 0.4 give 270.
 			// Only pixels on the target's side of it add to the centroid.
 			if (CurS.darkpoint)
-				ide1 = (max - min) * CurS.darklevel + min;
+				threshold = (max - min) * CurS.darklevel + min;
 			else
-				ide1 = (max - min) * CurS.brightlevel + min;
+				threshold = (max - min) * CurS.brightlevel + min;
 
 			// When not tracking, the peak (or trough) of the 3x3 box sum becomes the centre of the
 			// Gaussian weight in the centroid pass below; edge pixels repeat themselves in place
 			// of missing neighbours.
-			if (B2)
+			if (bell_peak)
 			{
 				int Cmax = int.MinValue;
 				int Cmin = int.MaxValue;
@@ -955,16 +955,16 @@ namespace NorvaDor
 
 					if (CurS.darkpoint)
 					{
-						if (total < ide1) ii = (765 - total) * CurS.sensitization;
+						if (total < threshold) ii = (765 - total) * CurS.sensitization;
 					}
 					else
 					{
-						if (total > ide1) ii = total * CurS.sensitization;
+						if (total > threshold) ii = total * CurS.sensitization;
 					}
 
 					if (ii > 0)
 					{
-						if (B2)
+						if (bell_peak)
 						{
 							// Gaussian is given sigma squared; Gaussian itself swaps a zero for
 							// double.MinValue, which is negative, so the exponent turns positive
@@ -973,8 +973,8 @@ namespace NorvaDor
 						}
 
 						weight += ii;
-						ide2 += ii * x;
-						m10 += ii * y;
+						sumx += ii * x;
+						sumy += ii * y;
 					}
 				}
 			}
@@ -985,21 +985,21 @@ namespace NorvaDor
 			// still receives this sample, and the target crosshair and brightness readout skip it.
 			if (weight > 0)
 			{
-				m00 = ide2 / weight;
-				m01 = m10 / weight;
+				cx = sumx / weight;
+				cy = sumy / weight;
 			}
 			else
 			{
-				m00 = -1;
-				m01 = -1;
+				cx = -1;
+				cy = -1;
 			}
 
 			// The centroid found while tracking becomes the centre of next frame's weighting; when
 			// nothing is found it resets to the frame centre.
-			if (B1)
+			if (bell_track)
 			{
 				if (weight > 0)
-					old_track = new Point((int)m00, (int)m01);
+					old_track = new Point((int)cx, (int)cy);
 				else
 					old_track = new Point(BD.Width / 2, BD.Height / 2);
 			}
@@ -1008,7 +1008,7 @@ namespace NorvaDor
 			if (weight > 0)
 				r = Math.Abs((cmax - cmin) / 765.0);
 
-			position O = new position(DateTime.Now, new point(m00, m01), r);
+			position O = new position(DateTime.Now, new point(cx, cy), r);
 
 			this.P.add(O);
 
@@ -1024,8 +1024,8 @@ namespace NorvaDor
 
 
 			int len1, len2;
-			int ix = (int)(m00);
-			int iy = (int)(m01);
+			int ix = (int)(cx);
+			int iy = (int)(cy);
 			byte[] col = { 128, 128, 128 };
 
 			byte* p = (byte*)BD.Scan0;
@@ -1183,8 +1183,8 @@ namespace NorvaDor
 
 				// Candidate centres stay at least half a scope size from every edge, so the scope
 				// placed on the result fits the frame.
-				int ytop = height2 - scopeHH;
-				int xfrm = width2 - scopeHW;
+				int yend = height2 - scopeHH;
+				int xend = width2 - scopeHW;
 
 				int[] A = new int[height2 * width2];
 				byte* p0 = (byte*)BD.Scan0;
@@ -1219,8 +1219,8 @@ namespace NorvaDor
 
 						A[width2 * y + x] = total;
 
-						if (scopeHW <= x && x < xfrm &&
-							scopeHH <= y && y < ytop)
+						if (scopeHW <= x && x < xend &&
+							scopeHH <= y && y < yend)
 						{
 							if (total > max) max = total;
 							if (total < min) min = total;
@@ -1247,15 +1247,15 @@ namespace NorvaDor
 
 				Point cgP = new Point(x, y);
 
-				double ide1 = 0.0, ide2 = 0.0, m00 = 0.0, m10 = 0.0, m01 = 0.0;
+				double threshold = 0.0, sumx = 0.0, weight = 0.0, sumy = 0.0;
 				// This already holds sigma squared, based on the scope width and not on the frame
 				// width as in cursorDraw.
 				double sigma = Math.Pow(DScap.W * (CurS.Bellcurvewidth / 100.0), 2);
 
 				if (CurS.darkpoint)
-					ide1 = (max - min) * CurS.darklevel + min;
+					threshold = (max - min) * CurS.darklevel + min;
 				else
-					ide1 = (max - min) * CurS.brightlevel + min;
+					threshold = (max - min) * CurS.brightlevel + min;
 
 				double ii = 0.0;
 
@@ -1269,20 +1269,20 @@ namespace NorvaDor
 						total = A[width * y + x];
 						if (CurS.darkpoint)
 						{
-							if (total < ide1) ii = (765 - total) * CurS.sensitization;
+							if (total < threshold) ii = (765 - total) * CurS.sensitization;
 						}
 						else
 						{
-							if (total > ide1) ii = total * CurS.sensitization;
+							if (total > threshold) ii = total * CurS.sensitization;
 						}
 
 						if (ii > 0)
 						{
 							ii *= Gaussian(cgP, new Point(x, y), sigma);
 
-							m00 += ii;
-							ide2 += ii * x;
-							m10 += ii * y;
+							weight += ii;
+							sumx += ii * x;
+							sumy += ii * y;
 						}
 					}
 				}
@@ -1292,10 +1292,10 @@ namespace NorvaDor
 				int n1 = 0;
 				int n2 = 0;
 
-				if (m00 > 0)
+				if (weight > 0)
 				{
-					x = (int)(ide2 / m00);
-					y = (int)(m10 / m00);
+					x = (int)(sumx / weight);
+					y = (int)(sumy / weight);
 
 					byte* pt = (byte*)BD.Scan0;
 
@@ -1330,11 +1330,11 @@ namespace NorvaDor
 								total = pt[idx] + pt[idx + 1] + pt[idx + 2];
 								if (CurS.darkpoint)
 								{
-									if (total < ide1) n1++;
+									if (total < threshold) n1++;
 								}
 								else
 								{
-									if (total > ide1) n1++;
+									if (total > threshold) n1++;
 								}
 							}
 
