@@ -341,14 +341,14 @@ namespace NorvaDor
 		/// </summary>
 		public int purge(int tick)
 		{
-			ArrayList max_can = new ArrayList();
+			ArrayList expired = new ArrayList();
 			
 			try
 			{
 				foreach(string key in waittinglist.Keys)
 				{
 					if(((Swaittinglist_value)waittinglist[key]).lifetime - tick < 0)
-						max_can.Add(key);
+						expired.Add(key);
 				}
 			}
 			catch
@@ -356,12 +356,12 @@ namespace NorvaDor
 				;
 			}
 			
-			int n = max_can.Count;
+			int n = expired.Count;
 			
 			
 			for(int ix = 0; ix < n; ++ix)
 			{
-				string key = (string)max_can[ix];
+				string key = (string)expired[ix];
 				lock(waittinglist.SyncRoot)
 				{
 					// A reply may have removed or rearmed the entry since it was gathered.
@@ -385,7 +385,7 @@ namespace NorvaDor
 					remove(key, true);
 				}
 			}
-			max_can.Clear();
+			expired.Clear();
 			return n;
 		}
 		

@@ -175,7 +175,7 @@ namespace NorvaDor
 		/// </summary>
 		public int purge(int tick)
 		{
-			System.Collections.ArrayList purge = new System.Collections.ArrayList();
+			System.Collections.ArrayList expired = new System.Collections.ArrayList();
 
 			try
 			{
@@ -184,32 +184,32 @@ namespace NorvaDor
 					waittinglist_value temp = (waittinglist_value)waittinglist[sequence];
 					if (temp.lifetime - tick < 0)
 					{
-						purge.Add(sequence);
+						expired.Add(sequence);
 					}
 				}
 			}
 			catch
 			{}
 
-			int rt = purge.Count;
+			int rt = expired.Count;
 			
-			for (int i = 0; i < purge.Count; i++)
+			for (int i = 0; i < expired.Count; i++)
 			{
 				lock (waittinglist.SyncRoot)
 				{
 					// A reply may have taken the entry since it was gathered.
-					if (!waittinglist.ContainsKey((ushort)purge[i]))
+					if (!waittinglist.ContainsKey((ushort)expired[i]))
 						continue;
-					waittinglist_value value = (waittinglist_value)waittinglist[(ushort)purge[i]];
+					waittinglist_value value = (waittinglist_value)waittinglist[(ushort)expired[i]];
 					if( value.waiter != null )
 					{
 						value.waiter.set_response = new COM_buffer( (int)NUMERICS.ERRORS.RES.TOUT, new byte[0] );
 						value.waiter.unlock();
 					}
-					remove((ushort)purge[i], true);
+					remove((ushort)expired[i], true);
 				}
 			}
-			purge.Clear();
+			expired.Clear();
 
 			return rt;
 		}
